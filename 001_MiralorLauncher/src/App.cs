@@ -2,9 +2,25 @@ using System.Globalization;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Markup.Xaml;
 using Miralor.Files;
 
 namespace Miralor.Launcher;
+
+/// The application: its theme and styles come from App.axaml, and its one window is MainWindow.
+public sealed partial class App : Application
+{
+    public override void Initialize() => AvaloniaXamlLoader.Load(this);
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+            desktop.MainWindow = new MainWindow();
+        base.OnFrameworkInitializationCompleted();
+    }
+}
 
 /// The player's language: Russian where the system speaks Russian, Ukrainian,
 /// Belarusian or Kazakh, English everywhere else.

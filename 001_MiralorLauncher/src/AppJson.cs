@@ -1,5 +1,5 @@
 using System.Text.Json.Serialization;
-using Miralor.Launcher.Account;
+using static Miralor.Launcher.Account;
 
 namespace Miralor.Launcher;
 

@@ -95,7 +95,7 @@ internal sealed class Engine
         if (Phase is Phase.Work or Phase.Self) return;
         try
         {
-            var json = await _source.Line(Phase == Phase.Start ? 2 : 0);
+            var json = await _source.Channel(_server.Channel, default);
             System.IO.Directory.CreateDirectory(Here.Data);
             // The raw reply is saved before it is read, so a reply that fails to read is still
             // written over channel.json.
@@ -169,10 +169,10 @@ internal sealed class Engine
         try
         {
             long got = 0;
-            Now = new Progress(Step.Downloading, 0, part.Size);
+            Now = new Progress(Step.Download, 0, part.Size);
             // Interlocked.Add keeps the byte count right if the callback runs on more than one
             // thread.
-            await _source.File(part, to, n => Now = new Progress(Step.Downloading, Interlocked.Add(ref got, n), part.Size));
+            await _source.File(part, to, n => Now = new Progress(Step.Download, Interlocked.Add(ref got, n), part.Size), default);
             Log.Write($"launcher {Here.Version} -> {wanted.Version}");
             // Done is raised only after the swap returns. On a failure the launcher keeps running
             // as it is.
@@ -296,7 +296,7 @@ internal sealed class Engine
     private void Pulse()
     {
         var now = DateTime.UtcNow;
-        var got = Now.Step == Step.Downloading ? Now.Done : 0;
+        var got = Now.Step == Step.Download ? Now.Done : 0;
         var seconds = (now - _at).TotalSeconds;
         // A smaller count means a new file has started. A gap over 3 s means the timer stalled. In
         // both cases the old rate no longer applies.
@@ -306,14 +306,14 @@ internal sealed class Engine
             Speed = Speed <= 0 ? (got - _was) / seconds : Speed * 0.8 + (got - _was) / seconds * 0.2;
         // Outside downloading the clock keeps moving, so checking or unpacking never reads as a
         // stall.
-        if (got != _was || Now.Step != Step.Downloading)
+        if (got != _was || Now.Step != Step.Download)
             _moved = now;
         _was = got;
         _at = now;
     }
 
     /// True when a file has come nowhere this long while people are waiting.
-    public bool Stalled => Phase == Phase.Work && Now.Step == Step.Downloading
+    public bool Stalled => Phase == Phase.Work && Now.Step == Step.Download
                            && Now.Done < Now.All && DateTime.UtcNow - _moved > TimeSpan.FromSeconds(6);
 
     /// Stops the job in hand.

@@ -454,16 +454,16 @@ public sealed partial class MainWindow : Window
         // With no byte total the bar is full only at the swap step and empty otherwise; e.g. 300
         // of 1200 done gives a quarter of the width.
         double share = p.All > 0 ? Math.Clamp((double)p.Done / p.All, 0, 1)
-            : p.Step == Miralor.Files.Step.Swap ? 1 : 0;
+            : p.Step == Miralor.Files.Step.Finish ? 1 : 0;
         // Before the first layout the bar has no width yet, so 520 stands in to avoid a zero-width
         // fill.
         Fill.Width = Math.Max(0, (Bar.Bounds.Width > 0 ? Bar.Bounds.Width : 520) * share);
         BarText.Text = p.Step switch
         {
-            Miralor.Files.Step.Sizing => Localizer.Pick("Смотрим, что уже есть", "Looking at what is here")
+            Miralor.Files.Step.Look => Localizer.Pick("Смотрим, что уже есть", "Looking at what is here")
                 + (_engine.Deep ? $": {share * 100:0}%" : ""),
-            Miralor.Files.Step.Hashing => Localizer.Pick("Собираем то, что уже есть", "Gathering what is here") + $": {share * 100:0}%",
-            Miralor.Files.Step.Swap => Localizer.Pick("Ставим на место", "Putting it in place"),
+            Miralor.Files.Step.Gather => Localizer.Pick("Собираем то, что уже есть", "Gathering what is here") + $": {share * 100:0}%",
+            Miralor.Files.Step.Finish => Localizer.Pick("Ставим на место", "Putting it in place"),
             _ when p.All == 0 => "",
             _ => Localizer.Pick(Localizer.Size(p.Done) + " из " + Localizer.Size(p.All), Localizer.Size(p.Done) + " of " + Localizer.Size(p.All))
                 + (_engine.Waits || _engine.Stalled ? Localizer.Pick(" · ждём связь", " · waiting for the connection")

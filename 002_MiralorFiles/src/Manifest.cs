@@ -46,6 +46,31 @@ public sealed class Manifest {
 	public long Size => Files.Sum( f => f.Size );
 }
 
+// One file of the tree, cut into the chunks it is put together from.
+public sealed class FileEntry {
+	public string Path { get; set; } = "";
+	public string Hash { get; set; } = "";
+	public long Size { get; set; }
+	public List<Chunk> Chunks { get; set; } = [];
+}
+
+// The signed pointer to a manifest or a file: where it lies, its hash, what it takes on the disk and
+// what it takes to bring.
+public sealed class Remote {
+	public string Url { get; set; } = "";
+	public string Hash { get; set; } = "";
+	public long Size { get; set; }
+	public long Download { get; set; }
+}
+
+// One entry of the news.
+public sealed class Note {
+	public string Version { get; set; } = "";
+	public string Date { get; set; } = "";
+	public string Ru { get; set; } = "";
+	public string En { get; set; } = "";
+}
+
 // One channel's build for each platform.
 public sealed class Release {
 	public string Version { get; set; } = "";
@@ -68,4 +93,8 @@ public sealed class Channel {
 	public string MessageEn { get; set; } = "";
 
 	public List<Note> Notes { get; set; } = [];
+
+	// The launcher version this line needs, and what it asks of it; both are only logged.
+	public string Needs { get; set; } = "";
+	public string Question { get; set; } = "";
 }
