@@ -93,6 +93,8 @@ internal sealed class Engine
     {
         // Neither an install nor a launcher swap is interrupted by a new read of the line.
         if (Phase is Phase.Work or Phase.Self) return;
+        // Whether the account owns the game is known before the phase is, line or no line.
+        await Account.Refresh();
         try
         {
             var json = await _source.Channel(_server.Channel, default);
@@ -101,13 +103,15 @@ internal sealed class Engine
             // written over channel.json.
             await System.IO.File.WriteAllBytesAsync(Kept, json);
             Channel = Keys.Read(json, _server.Key);
+            _source.Mirrors(Channel.Mirrors);
         }
         catch (NoServerException fault)
         {
             Log.Write("the line is gone: " + fault.Message);
-            // A failure that is not quiet leaves Offline and the phase as they were. Only a quiet
-            // check marks the launcher offline.
-            if (!quiet) return;
+            // A failure that is not quiet leaves Offline and the phase as they were, but for the
+            // first check: then, as on a quiet one, the launcher goes offline on the last line kept.
+            if (!quiet && Phase != Phase.Start) return;
+            Channel ??= Remembered();
             Offline = true;
             Decide();
             return;
@@ -118,7 +122,10 @@ internal sealed class Engine
             Log.Write($"the line is for a newer launcher: {Here.Version} here, {Channel.Needs} asked");
         else if (Channel.Question != "")
             Log.Write("the line asks: " + Channel.Question);
+        if (await NewLauncher()) return;
         Decide();
+        // With "Install updates right away" on, a newer game comes down without a click.
+        if (_config.Auto && Phase == Phase.Stale && Version != Newest) await Install(false);
     }
 
     /// Where the last line read is kept.
