@@ -154,6 +154,8 @@ public static class Stand
             Notes = old.Notes,
         };
         if (Opt("note-ru") is not null || Opt("note-en") is not null)
+            line.Notes.RemoveAll(n => n.Version == version);
+        if (Opt("note-ru") is not null || Opt("note-en") is not null)
             line.Notes.Insert(0, new Note { Version = version, Date = DateTime.UtcNow.ToString("yyyy-MM-dd"), Ru = Opt("note-ru") ?? "", En = Opt("note-en") ?? "" });
         if (Opt("launcher") is { } launcher)
         {

@@ -7,7 +7,7 @@ namespace Miralor.Tests;
 /// The jobs, through Engine as MainWindow joins it, against the stand-ins.
 public class EngineTests
 {
-    static void SameFiles(string game, string folder)
+    internal static void SameFiles(string game, string folder)
     {
         foreach (var f in Directory.GetFiles(game, "*", SearchOption.AllDirectories))
             Assert.Equal(File.ReadAllBytes(f), File.ReadAllBytes(Path.Combine(folder, Path.GetRelativePath(game, f))));
@@ -203,5 +203,62 @@ public class EngineTests
         s.Dispose();
         Assert.Null(await Report.Send(s.Url, zip));
         Assert.Equal(zip, File.ReadAllBytes(Report.Keep(zip)));
+    }
+
+    [Fact]
+    public async Task Deep_check_brings_back_only_the_damaged_and_missing_files()
+    {
+        using var s = new Stands();
+        s.Publish("1.0");
+        var e = s.Engine();
+        await e.Check();
+        await e.Install(false);
+        var world = Path.Combine(e.Folder, "data", "world.pak");
+        var b = File.ReadAllBytes(world);
+        b[10] ^= 1;
+        File.WriteAllBytes(world, b);
+        File.Delete(Path.Combine(e.Folder, "readme.txt"));
+        s.Keep("1.0", "data/world.pak", "readme.txt");
+
+        // Repair brings what is missing; a file of the right size is taken as it is.
+        await e.Check();
+        Assert.Equal(Phase.Stale, e.Phase);
+        await e.Install(false);
+        Assert.True(File.Exists(Path.Combine(e.Folder, "readme.txt")));
+        Assert.Equal(b, File.ReadAllBytes(world));
+        await e.Install(true);
+        Assert.Equal(Phase.Ready, e.Phase);
+        SameFiles(s.Game("1.0"), e.Folder);
+    }
+
+    [Fact]
+    public void Choose_takes_an_empty_folder_and_nests_in_a_full_one()
+    {
+        using var s = new Stands();
+        var e = s.Engine();
+        var empty = Stands.Temp();
+        e.Choose(empty);
+        Assert.Equal(empty, e.Folder);
+        var full = Stands.Temp();
+        File.WriteAllText(Path.Combine(full, "notes.txt"), "the player's");
+        e.Choose(full);
+        Assert.Equal(Path.Combine(full, "MIRALOR"), e.Folder);
+        Assert.Equal(e.Folder, Config.Load().Game);
+    }
+
+    [Fact]
+    public async Task Uninstall_leaves_the_players_files()
+    {
+        using var s = new Stands();
+        s.Publish("1.0");
+        var e = s.Engine();
+        await e.Check();
+        await e.Install(false);
+        var game = e.Folder;
+        Directory.CreateDirectory(Path.Combine(game, "saves"));
+        File.WriteAllText(Path.Combine(game, "saves", "me.sav"), "the player's");
+        e.Uninstall();
+        Assert.Equal(["me.sav"], Directory.GetFiles(game, "*", SearchOption.AllDirectories).Select(Path.GetFileName));
+        Assert.Null(e.Game);
     }
 }
