@@ -38,9 +38,7 @@ public class EngineTests
     {
         using var s = new Stands();
         s.Publish("1.0");
-        var e = s.Engine();
-        await e.Check();
-        await e.Install(false);
+        var e = await s.Installed();
         Assert.Equal(Phase.Ready, e.Phase);
         Assert.Equal("", e.Fault);
         SameFiles(s.Game("1.0"), e.Folder);
@@ -65,9 +63,7 @@ public class EngineTests
     {
         using var s = new Stands();
         s.Publish("1.0");
-        var e = s.Engine();
-        await e.Check();
-        await e.Install(false);
+        var e = await s.Installed();
         e.Play();
         Assert.Equal(Phase.Plays, e.Phase);
         for (int i = 0; i < 50 && !File.Exists(Path.Combine(e.Folder, "game.log")); i++) await Task.Delay(100);
@@ -100,10 +96,8 @@ public class EngineTests
     {
         var s = new Stands();
         s.Publish("1.0", new() { ["account"] = "required" });
-        var config = new Config { Game = Path.Combine(Stands.Temp(), "game"), Auto = false };
-        var e = s.Engine(config);
-        await e.Check();
-        await e.Install(false);
+        var config = Stands.Fresh();
+        var e = await s.Installed(config);
         Assert.False(e.MayPlay);
         e.Play();
         Assert.Equal(Phase.Ready, e.Phase);
@@ -137,10 +131,8 @@ public class EngineTests
     {
         using var s = new Stands();
         s.Publish("1.0");
-        var config = new Config { Game = Path.Combine(Stands.Temp(), "game"), Auto = false };
-        var e = s.Engine(config);
-        await e.Check();
-        await e.Install(false);
+        var config = Stands.Fresh();
+        var e = await s.Installed(config);
         s.Publish("1.1");
         await e.Check();
         Assert.Equal(Phase.Stale, e.Phase);
@@ -156,10 +148,8 @@ public class EngineTests
     {
         var s = new Stands();
         s.Publish("1.0", new() { ["account"] = "optional" });
-        var config = new Config { Game = Path.Combine(Stands.Temp(), "game"), Auto = false };
-        var e = s.Engine(config);
-        await e.Check();
-        await e.Install(false);
+        var config = Stands.Fresh();
+        var e = await s.Installed(config);
         s.Dispose();
 
         var offline = s.Engine(config);
@@ -210,9 +200,7 @@ public class EngineTests
     {
         using var s = new Stands();
         s.Publish("1.0");
-        var e = s.Engine();
-        await e.Check();
-        await e.Install(false);
+        var e = await s.Installed();
         var world = Path.Combine(e.Folder, "data", "world.pak");
         var b = File.ReadAllBytes(world);
         b[10] ^= 1;
@@ -251,9 +239,7 @@ public class EngineTests
     {
         using var s = new Stands();
         s.Publish("1.0");
-        var e = s.Engine();
-        await e.Check();
-        await e.Install(false);
+        var e = await s.Installed();
         var game = e.Folder;
         Directory.CreateDirectory(Path.Combine(game, "saves"));
         File.WriteAllText(Path.Combine(game, "saves", "me.sav"), "the player's");

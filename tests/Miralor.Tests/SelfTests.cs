@@ -63,15 +63,13 @@ public class SelfTests
     [AvaloniaFact]
     public void Remove_card_refuses_while_the_game_runs_then_removes_game_and_launcher()
     {
-        var config = new Config { Game = Path.Combine(Stands.Temp(), "game"), Auto = false };
+        var config = Stands.Fresh();
         // Off the window's thread: the servers' start waits on it otherwise.
         Task.Run(async () =>
         {
             using var s = new Stands();
             s.Publish("1.0");
-            var e = s.Engine(config);
-            await e.Check();
-            await e.Install(false);
+            await s.Installed(config);
         }).Wait();
         config.Save();
         File.WriteAllText(Path.Combine(config.Game, "mine.txt"), "the player's");

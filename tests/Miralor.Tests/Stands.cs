@@ -62,7 +62,19 @@ sealed class Stands : IDisposable
         System.Text.Json.JsonSerializer.Deserialize(File.ReadAllBytes(Directory.GetFiles(Path.Combine(Root, "files", "m"))
             .Single(m => File.ReadAllText(m).Contains($"\"version\":\"{version}\""))), FilesJson.Default.Manifest)!;
 
-    public Engine Engine(Config? config = null) => new(config ?? new Config { Game = Path.Combine(Temp(), "game"), Auto = false }, Server);
+    /// A player with no game yet, who presses Update himself.
+    public static Config Fresh() => new() { Game = Path.Combine(Temp(), "game"), Auto = false };
+
+    public Engine Engine(Config? config = null) => new(config ?? Fresh(), Server);
+
+    /// An engine that has read the line and installed what it names.
+    public async Task<Engine> Installed(Config? config = null)
+    {
+        var e = Engine(config);
+        await e.Check();
+        await e.Install(false);
+        return e;
+    }
 
     public void Dispose() => _app.StopAsync().Wait();
 
