@@ -192,7 +192,9 @@ public class EngineTests
         Assert.Equal(zip, File.ReadAllBytes(Path.Combine(s.Root, "reports", id + ".zip")));
         s.Dispose();
         Assert.Null(await Report.Send(s.Url, zip));
-        Assert.Equal(zip, File.ReadAllBytes(Report.Keep(zip)));
+        var kept = Report.Keep(zip);
+        Assert.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), kept);
+        Assert.Equal(zip, File.ReadAllBytes(kept));
     }
 
     [Fact]

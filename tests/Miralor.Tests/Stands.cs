@@ -19,6 +19,7 @@ sealed class Stands : IDisposable
     internal static void Home()
     {
         var home = Temp();
+        Directory.CreateDirectory(Path.Combine(home, "Desktop"));   // where a report that was not sent is kept
         Environment.SetEnvironmentVariable("HOME", home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
     }
