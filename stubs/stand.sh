@@ -6,7 +6,8 @@
 set -e
 cd "$(dirname "$0")/.."
 dotnet build stubs/Stand -v q -nologo >/dev/null
-stand() { dotnet run --no-build --project stubs/Stand -- "$@"; }
+# Run as built, so that relative paths are read from here, not from the project folder.
+stand() { dotnet stubs/Stand/bin/Debug/net10.0/Stand.dll "$@"; }
 what=$1; shift || true
 case "$what" in
   start)
