@@ -154,9 +154,10 @@ public static class Stand
             Notes = old.Notes,
         };
         if (Opt("note-ru") is not null || Opt("note-en") is not null)
-            line.Notes.RemoveAll(n => n.Version == version);
-        if (Opt("note-ru") is not null || Opt("note-en") is not null)
+        {
+            line.Notes.RemoveAll(n => n.Version == version);   // a version published again keeps one note
             line.Notes.Insert(0, new Note { Version = version, Date = DateTime.UtcNow.ToString("yyyy-MM-dd"), Ru = Opt("note-ru") ?? "", En = Opt("note-en") ?? "" });
+        }
         if (Opt("launcher") is { } launcher)
         {
             var b = File.ReadAllBytes(launcher);
