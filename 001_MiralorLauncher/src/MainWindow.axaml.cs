@@ -53,13 +53,13 @@ public sealed partial class MainWindow : Window
         // thread.
         _engine.Changed += () => Dispatcher.UIThread.Post(Draw);
         _engine.Done    += () => Dispatcher.UIThread.Post(Close);
-        // Raised from elsewhere in the program to bring this window back to the front, for example
-        // when it was minimised while playing.
-        Program.Called  += () =>
+        // Raised from the pipe's pool thread to bring this window back to the front, for example
+        // when it was minimised while playing, so it is posted to the UI thread too.
+        Program.Called  += () => Dispatcher.UIThread.Post(() =>
         {
             WindowState = WindowState.Normal;
             Activate();
-        };
+        });
 
         Go.Click        += (_, _) => Next();
         Second.Click    += (_, _) => Side();

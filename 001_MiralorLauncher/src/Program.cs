@@ -83,10 +83,12 @@ static class Program
         for (; ; )
         {
             // Only one instance exists at a time, and a new one is made after each connection.
-            // Every connection raises Called once, whatever was written.
+            // Every connection raises Called once, whatever was written. The caller's byte is read
+            // first, so the pipe closes only after its write has arrived.
             using var pipe = new NamedPipeServerStream(Pipe, PipeDirection.In,
                 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             await pipe.WaitForConnectionAsync();
+            _ = await pipe.ReadAsync(new byte[1]);
             Called();
         }
     }
