@@ -42,9 +42,7 @@ static class Here
     public static void StartGame(string root, string start)
     {
         var file = Path.Combine(root, start);
-        // The installer writes no run bit.
-        if (!OperatingSystem.IsWindows())
-            File.SetUnixFileMode(file, File.GetUnixFileMode(file) | UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute);
+        Runnable(file);   // the installer writes no run bit
         Process.Start(new ProcessStartInfo(file) { WorkingDirectory = root, UseShellExecute = false })!.Dispose();
     }
 
@@ -118,7 +116,7 @@ static class Here
     static void Runnable(string file)
     {
         if (!OperatingSystem.IsWindows())
-            File.SetUnixFileMode(file, File.GetUnixFileMode(file) | UnixFileMode.UserExecute);
+            File.SetUnixFileMode(file, File.GetUnixFileMode(file) | UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute);
     }
 
     extension(Channel c)
