@@ -124,8 +124,8 @@ public static class Stand
                 var piece = data.AsSpan(at, Math.Min(4 << 20, data.Length - at));
                 // Brotli where it saves anything; else the piece goes as it is.
                 var packed = new byte[piece.Length];
-                var c = BrotliEncoder.TryCompress(piece, packed, out int n, 5, 22) && n < piece.Length
-                    ? new Chunk(Keys.Hash(piece), piece.Length, n) : new Chunk(Keys.Hash(piece), piece.Length, piece.Length);
+                var c = new Chunk(Keys.Hash(piece), piece.Length,
+                    BrotliEncoder.TryCompress(piece, packed, out int n, 5, 22) && n < piece.Length ? n : piece.Length);
                 e.Chunks.Add(c);
                 if (!seen.Add(c.Hash)) continue;
                 download += c.Packed;
