@@ -66,7 +66,6 @@ public class EngineTests
         var e = await s.Installed();
         e.Play();
         Assert.Equal(Phase.Plays, e.Phase);
-        for (int i = 0; i < 50 && !File.Exists(Path.Combine(e.Folder, "game.log")); i++) await Task.Delay(100);
         await e.Watch();
         Assert.Equal(Phase.Plays, e.Phase);
         Stands.EndGame(e.Folder);
@@ -158,7 +157,6 @@ public class EngineTests
         Assert.Equal(Phase.Ready, offline.Phase);
         offline.Play();
         Assert.Equal(Phase.Plays, offline.Phase);
-        for (int i = 0; i < 50 && !File.Exists(Path.Combine(offline.Folder, "game.log")); i++) await Task.Delay(100);
         Stands.EndGame(offline.Folder);
 
         var none = s.Engine();

@@ -79,7 +79,6 @@ public class SelfTests
         Click(w.SetRemove);
         Assert.True(w.RemoveCard.IsVisible);
         Here.StartGame(config.Game, "game");
-        for (int i = 0; i < 50 && !File.Exists(Path.Combine(config.Game, "game.log")); i++) Thread.Sleep(100);
         Click(w.RemGo);
         Assert.Equal("Close the game first.", w.RemAbout.Text);
         Stands.EndGame(config.Game);

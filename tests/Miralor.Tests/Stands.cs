@@ -79,9 +79,10 @@ sealed class Stands : IDisposable
 
     public void Dispose() => _app.StopAsync().Wait();
 
-    /// Ends the stand-in game that the folder's log names.
+    /// Ends the stand-in game that the folder's log names, once the game has written it.
     public static void EndGame(string folder)
     {
+        for (int i = 0; i < 50 && !File.Exists(Path.Combine(folder, "game.log")); i++) Thread.Sleep(100);
         var pid = int.Parse(File.ReadAllLines(Path.Combine(folder, "game.log"))[^1].Split(' ')[^1]);
         using var p = System.Diagnostics.Process.GetProcessById(pid);
         p.Kill();
