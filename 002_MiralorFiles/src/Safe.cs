@@ -21,12 +21,14 @@ public static class Safe
     /// <summary>
     /// A path passes only if it is relative and separated by forward slashes. Backslashes, colons
     /// and a leading slash are refused outright. No segment may be empty, ".", ".." or ".miralor",
-    /// at any depth.
+    /// at any depth. ".miralor" is matched in any case and with trailing dots or spaces, because a
+    /// file system that ignores case, or Windows, which drops those, opens it as the same folder.
     /// </summary>
     public static bool IsPath(string p) =>
         !string.IsNullOrEmpty(p)
         && !p.Contains('\\') && !p.Contains(':') && !p.StartsWith('/')
-        && p.Split('/').All(s => s.Length > 0 && s is not "." and not ".." and not ".miralor");
+        && p.Split('/').All(s => s.Length > 0 && s is not "." and not ".."
+                                 && !s.TrimEnd('.', ' ').Equals(".miralor", StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
     /// The first bad entry throws instead of being skipped, so a manifest is used whole or not at

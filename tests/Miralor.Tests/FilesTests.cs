@@ -21,7 +21,7 @@ public class FilesTests
     public void Check_refuses_a_bad_path_or_chunk()
     {
         Safe.Check(One("data/world.pak", Good));
-        foreach (var bad in new[] { "../x", "/etc/passwd", "a\\b", "c:/x", "a//b", ".miralor/installed.json", "data/./x" })
+        foreach (var bad in new[] { "../x", "/etc/passwd", "a\\b", "c:/x", "a//b", ".miralor/installed.json", "data/./x", ".MIRALOR/installed.json", "a/.miralor. /x" })
             Assert.Throws<InvalidDataException>(() => Safe.Check(One(bad, Good)));
         Assert.Throws<InvalidDataException>(() => Safe.Check(One("x", Good with { Size = 4194305, Packed = 10 })));
         Assert.Throws<InvalidDataException>(() => Safe.Check(One("x", Good with { Packed = 101 })));
