@@ -14,6 +14,7 @@ internal sealed class Engine
     private readonly ServerInfo _server;
     private readonly Source _source;
     private CancellationTokenSource? _stop;
+    private Task _job = Task.CompletedTask;   // the install's work off the window's thread, for Uninstall to wait out
     private bool _busy;
 
     public Engine(Config config, ServerInfo server)
@@ -99,13 +100,15 @@ internal sealed class Engine
         {
             var json = await _source.Channel(_server.Channel, default);
             System.IO.Directory.CreateDirectory(Here.Data);
-            // The raw reply is saved before it is read, so a reply that fails to read is still
-            // written over channel.json.
-            await System.IO.File.WriteAllBytesAsync(Kept, json);
+            // The raw reply is saved only once it reads, so a reply that fails to read keeps the
+            // last good line in channel.json.
             Channel = Keys.Read(json, _server.Key);
+            await System.IO.File.WriteAllBytesAsync(Kept, json);
             _source.Mirrors(Channel.Mirrors);
         }
-        catch (NoServerException fault)
+        // A reply that does not read or is not signed with the key counts as no line at all.
+        catch (Exception fault) when (fault is NoServerException or System.IO.InvalidDataException or JsonException
+                                         or FormatException or CryptographicException)
         {
             Log.Write("the line is gone: " + fault.Message);
             // A failure that is not quiet leaves Offline and the phase as they were, but for the
@@ -236,12 +239,12 @@ internal sealed class Engine
                 {
                     try
                     {
-                        await Task.Run(async () =>
+                        await (_job = Task.Run(async () =>
                         {
                             System.IO.Directory.CreateDirectory(game.Root);
                             await game.Update(await _source.Manifest(r, stop.Token), _source, deep,
                                 n => Now = n, stop.Token);
-                        });
+                        }));
                         // Only success leaves the loop. A server failure loops forever until Stop
                         // cancels it.
                         break;
@@ -374,13 +377,16 @@ internal sealed class Engine
     private bool _asks;
     private DateTime _until;
 
-    public void Uninstall()
+    public async Task Uninstall()
     {
-        // Any running job is cancelled before its files are removed.
+        // Any running job is cancelled, and its end waited for, before its files are removed.
         Stop();
+        await Task.WhenAny(_job);
         Game?.Uninstall();
         _config.Game = "";
         _config.Save();
         Look();
+        // With no game left the phase is Absent; while an install winds down, its own Decide says so.
+        Decide();
     }
 }

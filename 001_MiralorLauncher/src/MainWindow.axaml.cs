@@ -571,7 +571,7 @@ public sealed partial class MainWindow : Window
         _sends = false;
     }
 
-    void Remove()
+    async void Remove()
     {
         var removed = _engine.Game?.Installed;
         // Deleting files of a running game would fail partway, so removal refuses to start while
@@ -585,7 +585,7 @@ public sealed partial class MainWindow : Window
         {
             // The game is removed before the launcher itself; if either throws, the window stays
             // open and shows what was left.
-            _engine.Uninstall();
+            await _engine.Uninstall();
             Here.Remove();
             Close();
         }

@@ -29,8 +29,9 @@ public class EngineTests
         File.WriteAllText(other, ECDsa.Create(ECCurve.NamedCurves.nistP256).ExportPkcs8PrivateKeyPem());
         s.Publish("1.1", new() { ["key"] = other });
         var fresh = s.Engine();
-        await Assert.ThrowsAsync<InvalidDataException>(() => fresh.Check());
-        Assert.Equal("", fresh.Newest);
+        await fresh.Check();
+        Assert.True(fresh.Offline);   // on the last good line kept, not the one that failed
+        Assert.Equal("1.0", fresh.Newest);
     }
 
     [Fact]
@@ -243,8 +244,20 @@ public class EngineTests
         var game = e.Folder;
         Directory.CreateDirectory(Path.Combine(game, "saves"));
         File.WriteAllText(Path.Combine(game, "saves", "me.sav"), "the player's");
-        e.Uninstall();
+        await e.Uninstall();
         Assert.Equal(["me.sav"], Directory.GetFiles(game, "*", SearchOption.AllDirectories).Select(Path.GetFileName));
         Assert.Null(e.Game);
+        Assert.Equal(Phase.Absent, e.Phase);
+
+        // Removed while an install puts its files in place: the install ends first, and nothing is left.
+        var busy = s.Engine();
+        await busy.Check();
+        var job = busy.Install(false);
+        SpinWait.SpinUntil(() => busy.Now.Step == Step.Finish, 30000);
+        await busy.Uninstall();
+        await job;
+        Assert.Equal("", busy.Fault);
+        Assert.False(Directory.Exists(busy.Folder));
+        Assert.Equal(Phase.Absent, busy.Phase);
     }
 }
