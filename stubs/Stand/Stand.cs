@@ -26,7 +26,7 @@ public static class Stand
     static string Source([CallerFilePath] string file = "") => file;
 
     /// The launcher's server.json: which port and which channel the launcher asks for.
-    static JsonNode Built => JsonNode.Parse(File.ReadAllText(Path.Combine(Stubs, "..", "001_MiralorLauncher", "server.json")))!;
+    static JsonNode Built => JsonNode.Parse(File.ReadAllText(Path.Combine(Stubs, "..", "Miralor.Launcher", "server.json")))!;
 
     public static int Main(string[] args)
     {

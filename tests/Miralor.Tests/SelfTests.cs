@@ -13,7 +13,7 @@ public class SelfTests
     static readonly Lazy<string> Published = new(() =>
     {
         var to = Stands.Temp();
-        var project = Path.Combine(Stand.Stand.Stubs, "..", "001_MiralorLauncher");
+        var project = Path.Combine(Stand.Stand.Stubs, "..", "Miralor.Launcher");
         using var p = Process.Start("dotnet", ["publish", project, "-c", "Release", "--use-current-runtime", "--self-contained", "false",
             "-p:PublishSingleFile=true", "-p:IncludeNativeLibrariesForSelfExtract=true", "-p:Version=1.0.1", "-o", to, "-v", "q", "-nologo"]);
         p.WaitForExit();
