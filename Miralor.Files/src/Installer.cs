@@ -140,16 +140,16 @@ public sealed class Installer(string root)
         if (free < needed) throw new NoSpaceException(needed, free);
 
         // Where each chunk already lies whole on disk; such a chunk is copied, not downloaded.
-        var local = new Dictionary<string, (string Path, long At, int Packed)>();
+        var local = new Dictionary<string, (string Path, long At, int Size)>();
         // The old files come first, so TryAdd keeps an old file's position when both manifests
         // name the same chunk. A file whose size differs from the manifest is skipped, because its
         // chunk offsets can't be trusted.
-        foreach (var old_ in (old?.Files ?? []).Concat(target.Files))
+        foreach (var file in (old?.Files ?? []).Concat(target.Files))
         {
             long at = 0;
-            var p = At(old_);
-            if (Length(p) != old_.Size) continue;
-            foreach (var c in old_.Chunks)
+            var p = At(file);
+            if (Length(p) != file.Size) continue;
+            foreach (var c in file.Chunks)
             {
                 local.TryAdd(c.Hash, (p, at, c.Size));
                 at += c.Size;
@@ -159,7 +159,7 @@ public sealed class Installer(string root)
         // Each part is filled from what is already local; what is missing is noted for download.
         // Drawing the file straight in could overwrite the chunks after it.
         var take = new Dictionary<string, (Chunk Piece, List<(FileEntry File, long At)> Seats)>();
-        long looked2 = 0, measure = parts.Sum(f => f.Size);
+        long gathered = 0, measure = parts.Sum(f => f.Size);
         foreach (var part in parts)
         {
             // Only a part of the full size is checked chunk by chunk. Any other part is resized to
@@ -175,7 +175,7 @@ public sealed class Installer(string root)
                 // The && binds before ||, so a whole part falls through to Copy for a chunk that
                 // fails the check.
                 if (whole && Holds(out_, at, c) || Copy(out_, at, c, local))
-                    say(new Progress(Step.Gather, looked2 += c.Size, measure));
+                    say(new Progress(Step.Gather, gathered += c.Size, measure));
                 else
                 {
                     // A chunk is downloaded once per hash, and every position where that hash
@@ -348,11 +348,11 @@ public sealed class Installer(string root)
     /// Copies the chunk from the bytes that are already local.
     /// What is copied is checked of its own, because the local file may have changed.
     /// </summary>
-    private static bool Copy(SafeFileHandle to, long at, Chunk c, Dictionary<string, (string Path, long At, int Packed)> local)
+    private static bool Copy(SafeFileHandle to, long at, Chunk c, Dictionary<string, (string Path, long At, int Size)> local)
     {
         // The size must match as well as the hash, so a byte array of the wrong size is never
         // hashed or written.
-        if (!local.TryGetValue(c.Hash, out var seat) || seat.Packed != c.Size) return false;
+        if (!local.TryGetValue(c.Hash, out var seat) || seat.Size != c.Size) return false;
         try
         {
             using var from = File.OpenHandle(seat.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
@@ -423,11 +423,11 @@ public static class Keys
     /// Reads a channel note and checks that it is signed with our key.
     /// What comes from the outside is otherwise no proof that the game is the game.
     /// </summary>
-    public static Channel Read(byte[] signed, string openKey)
+    public static Channel Read(byte[] signed, string publicKey)
     {
         var w = JsonSerializer.Deserialize<Signed>(signed, FilesJson.Default.Signed) ?? throw new InvalidDataException("channel");
         using var key = ECDsa.Create();
-        key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(openKey), out _);
+        key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKey), out _);
         // The payload is verified as UTF-8 text exactly as received, and it is parsed only after
         // the signature holds.
         var ok = key.VerifyData(Encoding.UTF8.GetBytes(w.Payload), Convert.FromBase64String(w.Signature), HashAlgorithmName.SHA256);
