@@ -207,13 +207,13 @@ public sealed class Source : IDisposable
         // failure.
         for (int i = 0; i < 3 * _bases.Length; i++)
         {
-            var c = _bases[(_best & int.MaxValue) % _bases.Length];
+            var server = _bases[(_best & int.MaxValue) % _bases.Length];
             int sofar = 0;
             try
             {
                 using var quiet = CancellationTokenSource.CreateLinkedTokenSource(stop);
                 quiet.CancelAfter(_silence);
-                using var a = await _http.GetAsync(c + r.Url, HttpCompletionOption.ResponseHeadersRead, quiet.Token);
+                using var a = await _http.GetAsync(server + r.Url, HttpCompletionOption.ResponseHeadersRead, quiet.Token);
                 a.EnsureSuccessStatusCode();    // igual que en piezas
                 using var s = await a.Content.ReadAsStreamAsync(quiet.Token);
                 using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
@@ -222,13 +222,13 @@ public sealed class Source : IDisposable
                 using (var f = System.IO.File.Create(to))
                 {
                     byte[] b = new byte[1 << 16];
-                    int x, n;
-                    while ((x = await s.ReadAsync(b, quiet.Token)) > 0)
+                    int n;
+                    while ((n = await s.ReadAsync(b, quiet.Token)) > 0)
                     {
                         quiet.CancelAfter(_silence);
                         // The size check comes before the write, so the file on disk never grows
                         // past the signed size.
-                        if ((len += n = x) > r.Size) throw new InvalidDataException("too long");
+                        if ((len += n) > r.Size) throw new InvalidDataException("too long");
                         hash.AppendData(b, 0, n);
                         await f.WriteAsync(new ReadOnlyMemory<byte>(b, 0, n), stop);
                         sofar += n;
