@@ -15,7 +15,6 @@ internal sealed class Engine
     private readonly Source _source;
     private CancellationTokenSource? _stop;
     private Task _job = Task.CompletedTask;   // the install's work off the window's thread, for Uninstall to wait out
-    private bool _busy;
 
     public Engine(Config config, ServerInfo server)
     {
