@@ -38,8 +38,8 @@ sealed class Account(string site, Config config) {
     public bool In => config.Session.Length > 0;
     public string Player => config.Player;
     public bool HasGame { get; private set; }
-    string Pass { set => pass = value; }
-    string pass = "";
+    string AccessToken { set => accessToken = value; }
+    string accessToken = "";
     // Текст не пуст - вход не сделан: плохой пароль, почта не подтверждена, сайт закрылся, связи нет.
     public async Task<string?> Enter(string email, string password) {
         try {
@@ -66,7 +66,7 @@ sealed class Account(string site, Config config) {
         // An empty or null body is turned into a JsonException, so it is reported as "no
         // connection" instead of crashing.
         var tokens = await r.Content.ReadFromJsonAsync(AppJson.Default.Tokens) ?? throw new JsonException();
-        Pass = tokens.AccessToken;
+        AccessToken = tokens.AccessToken;
         HasGame = tokens.User.Owns.Count > 0;
         config.Player = tokens.User.Username;
         config.Session = Close(tokens.RefreshToken);
@@ -109,7 +109,7 @@ sealed class Account(string site, Config config) {
                 new Renew { RefreshToken = tk }, AppJson.Default.Renew)).Dispose();
         } catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { }
     }
-    void Forget() { config.Player = Pass = config.Session = ""; config.Owned = default; HasGame = false; config.Save(); }
+    void Forget() { config.Player = AccessToken = config.Session = ""; config.Owned = default; HasGame = false; config.Save(); }
     /// <summary>
     /// The encryption is tied to the current Windows user. Another account, or another machine,
     /// cannot open it.
