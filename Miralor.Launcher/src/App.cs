@@ -30,16 +30,16 @@ internal static class Localizer
     /// Read once, when the type is first touched; changing it later changes every string picked
     /// after that.
     /// </summary>
-    public static bool Ru = System(CultureName());
+    public static bool Ru = SpeaksRussian(CultureName());
 
     /// <summary>
     /// Only the first two letters count, so "ru-RU" and "uk-UA" both pick Russian, and a name
     /// shorter than two letters picks English.
     /// </summary>
-    private static bool System(string name) =>
+    private static bool SpeaksRussian(string name) =>
         name.Length >= 2 && name[..2] is "ru" or "uk" or "be" or "kk";
 
-    private static string CultureName() => Here.WindowsLanguage();
+    private static string CultureName() => Here.SystemLanguage();
 
     public static string Pick(string ru, string en) => Ru ? ru : en;
 

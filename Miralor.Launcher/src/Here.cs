@@ -24,7 +24,7 @@ static class Here
     /// Which game build this system takes.
     public static string Os => OperatingSystem.IsWindows() ? "windows" : OperatingSystem.IsMacOS() ? "macos" : "linux";
 
-    public static string WindowsLanguage() => CultureInfo.CurrentUICulture.Name;
+    public static string SystemLanguage() => CultureInfo.CurrentUICulture.Name;
 
     /// Outside Data, which removing the launcher deletes.
     public static string UsualGame => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Games", "MIRALOR");
