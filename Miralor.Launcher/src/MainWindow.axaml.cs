@@ -437,9 +437,9 @@ public sealed partial class MainWindow : Window
         }
         // Rechecks every 10 minutes normally, every minute while offline to notice the server
         // coming back, and only in idle phases with no card open.
-        bool rather = now - _asked > TimeSpan.FromMinutes(_engine.Offline ? 1 : 10);
-        if (rather && (_engine.Phase == Phase.Absent || _engine.Phase == Phase.Stale
-            || _engine.Phase == Phase.Ready) && !Shade.IsVisible)
+        if (now - _asked > TimeSpan.FromMinutes(_engine.Offline ? 1 : 10)
+            && (_engine.Phase == Phase.Absent || _engine.Phase == Phase.Stale || _engine.Phase == Phase.Ready)
+            && !Shade.IsVisible)
         {
             _asked = now;
             _engine.Check(true);
@@ -573,10 +573,10 @@ public sealed partial class MainWindow : Window
 
     async void Remove()
     {
-        var removed = _engine.Game?.Installed;
+        var installed = _engine.Game?.Installed;
         // Deleting files of a running game would fail partway, so removal refuses to start while
         // it runs.
-        if (removed != null && Here.GameRuns(_engine.Game!.Root, removed.Start))
+        if (installed != null && Here.GameRuns(_engine.Game!.Root, installed.Start))
         {
             RemAbout.Text = Localizer.Pick("Сначала закройте игру.", "Close the game first.");
             return;
